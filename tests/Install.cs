@@ -24,6 +24,24 @@ public sealed class Install : IDisposable {
         return process.ExitCode;
     }
 
+    public void Start(string file) {
+        Process.Start(Path.Combine(App, file)).Dispose();
+    }
+
+    // The processes that run this copy's file, found by their executable's path.
+    public List<int> Running(string file) {
+        var exe = Path.Combine(App, file);
+        var found = new List<int>();
+        foreach (var dir in Directory.GetDirectories("/proc")) {
+            if (int.TryParse(Path.GetFileName(dir), out var pid) && Link(pid, "exe") == exe) found.Add(pid);
+        }
+        return found;
+    }
+
+    public static string? Link(int pid, string name) {
+        try { return new FileInfo("/proc/" + pid + "/" + name).LinkTarget; } catch (IOException) { return null; }
+    }
+
     public string Log {
         get {
             var log = Path.Combine(Data, "logs", "tray-recovery.log");
@@ -32,6 +50,10 @@ public sealed class Install : IDisposable {
     }
 
     public void Dispose() {
+        foreach (var pid in Running("explorer").Concat(Running("SpeedportAnrufliste.exe"))) {
+            using var process = Process.GetProcessById(pid);
+            process.Kill();
+        }
         Directory.Delete(App, true);
     }
 }
