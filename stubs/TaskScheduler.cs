@@ -39,7 +39,6 @@ public class TaskFolder {
     }
 
     public void DeleteTask(string name, int flags) {
-        if (!System.IO.File.Exists(File(name))) throw new FileNotFoundException("Aufgabe nicht gefunden", name);
         System.IO.File.Delete(File(name));
     }
 
@@ -86,9 +85,9 @@ public class TaskPrincipal {
 public class TaskSettings {
     public int MultipleInstances;
     public bool StartWhenAvailable;
-    public bool DisallowStartIfOnBatteries = true;
-    public bool StopIfGoingOnBatteries = true;
-    public string ExecutionTimeLimit = "PT72H";
+    public bool DisallowStartIfOnBatteries;
+    public bool StopIfGoingOnBatteries;
+    public string ExecutionTimeLimit;
 }
 
 public class TaskItem {
