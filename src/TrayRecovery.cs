@@ -38,8 +38,7 @@ internal static class TrayRecovery {
     private static bool CurrentPrincipal(string owner) {
         if (Same(owner, Sid) || Same(owner, WindowsIdentity.GetCurrent().Name)) return true;
         try {
-            var sid = (System.Security.Principal.SecurityIdentifier)new NTAccount(owner).Translate(typeof(System.Security.Principal.SecurityIdentifier));
-            return Same(sid.Value, Sid);
+            return Same(new NTAccount(owner).Translate(typeof(SecurityIdentifier)).Value, Sid);
         } catch (IdentityNotMappedException) {
             return false;
         }
@@ -60,7 +59,7 @@ internal static class TrayRecovery {
     private static dynamic Lookup(dynamic folder, string name) {
         try {
             return folder.GetTask(name);
-        } catch (System.Runtime.InteropServices.COMException error) {
+        } catch (COMException error) {
             // 0x80070002 (file not found) means the task does not exist, so null is returned
             // instead of an error.
             if (error.ErrorCode == unchecked((int)0x80070002)) return null;
