@@ -177,15 +177,15 @@ internal static class TrayRecovery {
                 }
                 // The earliest explorer start in this session marks the start of the logon. If no
                 // explorer runs, MaxValue keeps every log line out, so nothing counts as armed.
-                var shutdownSince = DateTime.MaxValue;
+                var logon = DateTime.MaxValue;
                 foreach (var process in Process.GetProcessesByName("explorer")) using (process) {
-                    if (process.SessionId == session && process.StartTime < shutdownSince) shutdownSince = process.StartTime;
+                    if (process.SessionId == session && process.StartTime < logon) logon = process.StartTime;
                 }
                 // The log is opened with ReadWrite and Delete sharing so the running tray program
                 // can keep writing it.
                 using (var file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 using (var reader = new StreamReader(file))
-                    if (!Armed(reader, shutdownSince)) {
+                    if (!Armed(reader, logon)) {
                         Log(root, "PRUEFUNG | kein offener Tray-Start in dieser Sitzung");
                         return;
                     }
@@ -256,8 +256,8 @@ internal static class TrayRecovery {
             if (old != null && old.Definition.Actions.Count == 1) {
                 var path = (string)old.Definition.Actions.Item(1).Path;
                 if (CurrentPrincipal((string)old.Definition.Principal.UserId) && Same(Path.GetFileName(path), "pythonw.exe")) {
-                    var value = (string)old.Definition.Actions.Item(1).Arguments;
-                    if (Same(value.Trim('"'), Path.Combine(Root(), "tools\\tray_recovery.py"))) {
+                    var arguments = (string)old.Definition.Actions.Item(1).Arguments;
+                    if (Same(arguments.Trim('"'), Path.Combine(Root(), "tools\\tray_recovery.py"))) {
                         if ((int)old.State == 4) old.Stop(0);
                         folder.DeleteTask("Speedport Tray Wiederanlauf", 0);
                     }
