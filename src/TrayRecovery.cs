@@ -211,7 +211,7 @@ internal static class TrayRecovery {
             || Armed(new StringReader(started + "2026-04-01 10:01:00 | ENDE | Exitcode=0"), since)
             || Armed(new StringReader(started + "2026-04-01 10:01:00 | SYSTEM | Windows-Herunterfahren bestätigt"), since)
             || DelayMs(10, 9) != -1 || DelayMs(10, 10 + TimeSpan.FromMinutes(273).Ticks) != -1
-            || DelayMs(10, 10 + TimeSpan.FromMinutes(278).Ticks - 1) != 1 || DelayMs(10, 10 + TimeSpan.FromMinutes(278).Ticks) != 0)
+            || DelayMs(10, 10 + TimeSpan.FromMinutes(Minutes).Ticks - 1) != 1 || DelayMs(10, 10 + TimeSpan.FromMinutes(Minutes).Ticks) != 0)
             throw new InvalidOperationException("Entscheidungstest fehlgeschlagen");
         var name = Task + " Test " + Guid.NewGuid().ToString("N");
         try { Register(name, false); } finally { Remove(Service().GetFolder("\\"), name); }
